@@ -333,9 +333,6 @@ namespace WhiteboardApp
                             try
                             {
                                 Log("Getting strokes data...");
-                                // GetStrokesData returns an empty string instead of throwing. A
-                                // reply with success true and an empty data field can mean either
-                                // no ink or a failed save.
                                 string strokesData = GetStrokesData();
                                 Log($"Got strokes data, length: {strokesData?.Length ?? 0}");
                                 ipcServer?.SendResponse(new { success = true, data = strokesData });
@@ -350,8 +347,8 @@ namespace WhiteboardApp
                             try
                             {
                                 Log($"Setting strokes data, length: {data.Strokes?.Length ?? 0}");
-                                // SetStrokesData logs and returns on bad Base64 or ink data and
-                                // leaves the current strokes unchanged, so success is still sent.
+                                // SetStrokesData logs and rethrows on bad Base64 or ink data and
+                                // leaves the current strokes unchanged.
                                 SetStrokesData(data.Strokes);
                                 Log("Strokes data set successfully");
                                 ipcServer?.SendResponse(new { success = true });
@@ -421,7 +418,7 @@ namespace WhiteboardApp
             catch (Exception ex)
             {
                 Log("GetStrokesData error: " + ex.Message + "\n" + ex.StackTrace);
-                return "";
+                throw;
             }
         }
 
@@ -453,6 +450,7 @@ namespace WhiteboardApp
             catch (Exception ex)
             {
                 Log("SetStrokesData error: " + ex.Message + "\n" + ex.StackTrace);
+                throw;
             }
         }
 
@@ -486,8 +484,7 @@ namespace WhiteboardApp
             catch (Exception ex)
             {
                 Log("CaptureWhiteboardToBase64 error: " + ex.Message + "\n" + ex.StackTrace);
-                // On failure the caller still replies with success true and an empty image.
-                return "";
+                throw;
             }
         }
 
