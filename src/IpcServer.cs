@@ -86,8 +86,8 @@ namespace WhiteboardApp
                         Console.WriteLine("[IpcServer] Received: " + line);
                         // A line that fails to parse, or parses to null, throws and drops this
                         // connection.
-                        var json = JsonConvert.DeserializeObject<IpcMessage>(line);
-                        OnCommand?.Invoke(json.Command, json.Data);
+                        var message = JsonConvert.DeserializeObject<IpcMessage>(line);
+                        OnCommand?.Invoke(message.Command, message.Data);
                     }
                     catch (Exception ex)
                     {
