@@ -286,8 +286,7 @@ namespace WhiteboardApp
                                     IntPtr parentHWnd = new IntPtr(long.Parse(data.ParentHandle));
                                     
                                     // Ensure whiteboard window is created so we have a valid handle
-                                    new WindowInteropHelper(whiteboard).EnsureHandle();
-                                    IntPtr hWnd = new WindowInteropHelper(whiteboard).Handle;
+                                    IntPtr hWnd = new WindowInteropHelper(whiteboard).EnsureHandle();
                                     
                                     // Ensure WS_EX_TOOLWINDOW is set so it doesn't get focus/taskbar icon
                                     int exStyle = GetWindowLong(hWnd, GWL_EXSTYLE);
