@@ -8,6 +8,7 @@ using System.Windows.Ink;
 using System.Windows.Media.Imaging;
 using Newtonsoft.Json;
 using QNWhiteBoard.WhiteBoard;
+using QNWhiteBoard.WhiteBoard.Rulers;
 
 namespace WhiteboardApp
 {
@@ -197,7 +198,7 @@ namespace WhiteboardApp
                             }
                             break;
                         case "createRuler":
-                            whiteboard.CreateRulers((QNWhiteBoard.WhiteBoard.Rulers.RulerType)data.Type);
+                            whiteboard.CreateRulers((RulerType)data.Type);
                             Log($"Created ruler type {data.Type}");
                             break;
                         case "setWindowBounds":
