@@ -291,7 +291,6 @@ namespace WhiteboardApp
                                     
                                     // Ensure WS_EX_TOOLWINDOW is set so it doesn't get focus/taskbar icon
                                     int exStyle = GetWindowLong(hWnd, GWL_EXSTYLE);
-                                    // A tool window gets no taskbar button.
                                     exStyle &= ~WS_EX_APPWINDOW;
                                     exStyle |= WS_EX_TOOLWINDOW;
                                     SetWindowLong(hWnd, GWL_EXSTYLE, exStyle);
@@ -300,7 +299,7 @@ namespace WhiteboardApp
                                     // The owner is set after the style change and before Show, so
                                     // the overlay first appears already owned.
                                     SetWindowLongPtr(hWnd, GWLP_HWNDPARENT, parentHWnd);
-                                    Log($"Parent window set successfully");
+                                    Log("Parent window set successfully");
                                     
                                     // Show whiteboard window after setting parent window
                                     if (!whiteboard.IsVisible)
