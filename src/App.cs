@@ -12,9 +12,9 @@ namespace WhiteboardApp
             this.StartupUri = new System.Uri("MainWindow.xaml", System.UriKind.Relative);
         }
 
-        [System.STAThreadAttribute()]
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "8.0.27.0")]
+        [System.STAThread]
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "8.0.27.0")]
         public static void Main()
         {
             App app = new App();
